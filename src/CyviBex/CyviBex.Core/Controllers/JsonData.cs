@@ -1,0 +1,7 @@
+namespace EnterpriseIQ.Web.Controllers
+{
+    public class JsonData
+    {
+        public string Title { get; set; }
+    }
+}

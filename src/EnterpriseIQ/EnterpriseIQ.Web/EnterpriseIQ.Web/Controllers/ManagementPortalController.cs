@@ -1,0 +1,314 @@
+using Coretek.KeyVault;
+using EnterpriseIQ.Web.Helper;
+using EnterpriseIQ.Web.Models;
+using EnterpriseIQ.Web.Models.RfpModels;
+using Microsoft.Azure.Documents;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Text;
+using System.Threading.Tasks;
+using System.Web.Mvc;
+
+namespace EnterpriseIQ.Web.Controllers
+{
+    [CustomAuthorize("Root.Admin", "Root.PowerUser")]
+    public class ManagementPortalController : Controller
+    {
+        private readonly HistoryToDB historyToDB;
+        private static readonly KeyVaultService kVault = new KeyVaultService();
+        private static readonly string clientId = kVault.GetSecret("idaClientId");
+        private static readonly string tenantId = kVault.GetSecret("idaTenantId");
+        private static readonly string clientSecrete = kVault.GetSecret("idaSecret");
+        private static readonly string resourceGroup = kVault.GetSecret("resourceGroup");
+        private static readonly string subscriptionId = kVault.GetSecret("subscriptionId");
+        public ManagementPortalController()
+        {
+            historyToDB = new HistoryToDB();
+        }
+        public ActionResult Index()
+        {
+            return View();
+        }
+
+        [HttpGet]
+        public async Task<JsonResult> GetResourcesList(string timeframe)
+        {
+            var itemValue = new List<ManagementPortalDtoValue>();
+            var token = await GetToken(tenantId, clientId, clientSecrete, subscriptionId, resourceGroup);
+            var client = new HttpClient();
+            var request = new HttpRequestMessage(HttpMethod.Get, string.Format("https://management.azure.com/subscriptions/{0}/resourceGroups/{1}/resources?api-version=2021-04-01",subscriptionId, resourceGroup));
+            request.Headers.Add("Authorization", "Bearer " + token);
+            using (HttpResponseMessage response = await client.SendAsync(request))
+            {
+                if (response.StatusCode == System.Net.HttpStatusCode.OK)
+                {
+                    string res = await response.Content.ReadAsStringAsync();
+                    JObject retrievedRes = JObject.Parse(res);
+                    if(retrievedRes["value"]!=null && retrievedRes["value"].HasValues)
+                    {
+                        var name= retrievedRes["value"][0]["name"].ToString();
+                        var client2 = new HttpClient();
+                        var request2 = new HttpRequestMessage(HttpMethod.Get, string.Format("https://management.azure.com/subscriptions/{0}/resourceGroups/{1}/providers/Microsoft.Solutions/applications/{2}?api-version=2021-07-01", subscriptionId, resourceGroup, name));
+                        request2.Headers.Add("Authorization", "Bearer " + token);
+                        using (HttpResponseMessage response2 = await client2.SendAsync(request2))
+                        {
+                            if (response2.StatusCode == System.Net.HttpStatusCode.OK)
+                            {
+                                string res2 = await response2.Content.ReadAsStringAsync();
+                                JObject retrievedRes2 = JObject.Parse(res2);
+                                if (retrievedRes2["properties"] != null && retrievedRes2["properties"].HasValues)
+                                {
+                                    var managedResourceGroupId = retrievedRes2["properties"]["managedResourceGroupId"].ToString();
+                                    var arr = managedResourceGroupId.Split('/');
+                                    var resourceGroupName = arr[arr.Length - 1];
+
+                                    try
+                                    {
+                                        //For Classic deployments
+                                        var classicToken = await GetClassicToken(tenantId, clientId, clientSecrete);
+
+                                        var request3 = new HttpRequestMessage(HttpMethod.Post, string.Format("https://management.azure.com/subscriptions/{0}/resourceGroups/{1}/providers/Microsoft.CostManagement/query?api-version=2021-10-01", subscriptionId, resourceGroupName));
+                                        request3.Headers.Add("Authorization", "Bearer " + token);
+                                        var contentTest = @"
+        {
+            ""type"": ""Usage"",
+            ""timeframe"": """ + timeframe + @""",
+            ""dataset"": {
+                ""granularity"": ""None"",
+                ""aggregation"": {
+                    ""totalCost"": {
+                        ""name"": ""PreTaxCost"",
+                        ""function"": ""Sum""
+                    }
+                },
+                ""grouping"": [
+                    {
+                        ""type"": ""Dimension"",
+                        ""name"": ""ResourceType""
+                    },
+                    {
+                        ""type"": ""Dimension"",
+                        ""name"": ""ResourceId""
+                    },
+                    {
+                        ""type"": ""Dimension"",
+                        ""name"": ""ResourceLocation""
+                    }
+                ]
+            }
+        }";
+
+
+                                        var content = new StringContent(contentTest, Encoding.UTF8, "application/json");
+                                        request3.Content = content;
+                                        using (HttpResponseMessage response3 = await client.SendAsync(request3))
+                                        {
+                                            if (response3.StatusCode == System.Net.HttpStatusCode.OK)
+                                            {
+                                                string res3 = await response3.Content.ReadAsStringAsync();
+                                                CostManagement retrievedRes3 = JsonConvert.DeserializeObject<CostManagement>(res3);
+                                                if (retrievedRes3 != null && retrievedRes3.properties != null && retrievedRes3.properties.rows != null && retrievedRes3.properties.rows.Count() > 0)
+                                                {
+                                                    foreach (var item in retrievedRes3.properties.rows)
+                                                    {
+                                                        var costValue= new ManagementPortalDtoValue();
+                                                        var cost = Convert.ToDouble(item[0]);
+                                                        var resourceType = item[1].ToString();
+                                                        var resourceId = item[2].ToString();
+                                                        var location = item[3].ToString();
+                                                        var arr2 = resourceId.Split('/');
+                                                        var resourceName = arr2[arr2.Length - 1];
+                                                        costValue.name = resourceName;
+                                                        costValue.resourceType = resourceType;
+                                                        costValue.location = location;
+                                                        costValue.cost = cost;
+                                                        itemValue.Add(costValue);
+                                                    }
+                                                }
+                                            }
+                                        }
+                                    }
+                                    catch { }
+
+                                    var item2 = itemValue.OrderByDescending(x => x.cost);
+                                    return Json(item2, JsonRequestBehavior.AllowGet);
+                                }
+
+                            }
+                            else if (response2.StatusCode == System.Net.HttpStatusCode.NotFound)
+                            {
+                                //For Multitenant Deployment
+                                var resultsAlternate = await GetResourcesListAlternate(timeframe);
+                                return resultsAlternate;
+                            }
+
+                        }
+                    }
+                }
+            }
+            return Json(new { Message = "Unable to retrieve resources" }, JsonRequestBehavior.AllowGet);
+        }
+        public async Task<JsonResult> GetResourcesListAlternate(string timeframe)
+        {
+          var itemValue = new List<ManagementPortalDtoValue>();
+                try
+                {
+                    var token = await GetToken(tenantId, clientId, clientSecrete, subscriptionId, resourceGroup);
+                    var client = new HttpClient();
+                    var request = new HttpRequestMessage(HttpMethod.Post, string.Format("https://management.azure.com/subscriptions/{0}/resourceGroups/{1}/providers/Microsoft.CostManagement/query?api-version=2021-10-01", subscriptionId, resourceGroup));
+                    request.Headers.Add("Authorization", "Bearer " + token);
+                    var contentTest = @"
+        {
+            ""type"": ""Usage"",
+            ""timeframe"": """ + timeframe + @""",
+            ""dataset"": {
+                ""granularity"": ""None"",
+                ""aggregation"": {
+                    ""totalCost"": {
+                        ""name"": ""PreTaxCost"",
+                        ""function"": ""Sum""
+                    }
+                },
+                ""grouping"": [
+                    {
+                        ""type"": ""Dimension"",
+                        ""name"": ""ResourceType""
+                    },
+                    {
+                        ""type"": ""Dimension"",
+                        ""name"": ""ResourceId""
+                    },
+                    {
+                        ""type"": ""Dimension"",
+                        ""name"": ""ResourceLocation""
+                    }
+                ]
+            }
+        }";
+
+
+                    var content = new StringContent(contentTest, Encoding.UTF8, "application/json");
+                    request.Content = content;
+                    using (HttpResponseMessage response = await client.SendAsync(request))
+                    {
+                        if (response.StatusCode == System.Net.HttpStatusCode.OK)
+                        {
+                            string res = await response.Content.ReadAsStringAsync();
+                            CostManagement retrievedRes = JsonConvert.DeserializeObject<CostManagement>(res);
+                            if (retrievedRes != null && retrievedRes.properties != null && retrievedRes.properties.rows != null && retrievedRes.properties.rows.Count() > 0)
+                            {
+                                foreach (var item in retrievedRes.properties.rows)
+                                {
+                                    var costValue = new ManagementPortalDtoValue();
+                                    var cost = Convert.ToDouble(item[0]);
+                                    var resourceType = item[1].ToString();
+                                    var resourceId = item[2].ToString();
+                                    var location = item[3].ToString();
+                                    var arr2 = resourceId.Split('/');
+                                    var resourceName = arr2[arr2.Length - 1];
+                                    costValue.name = resourceName;
+                                    costValue.resourceType = resourceType;
+                                    costValue.location = location;
+                                    costValue.cost = cost;
+                                    itemValue.Add(costValue);
+                                }
+                            }
+                        }
+                    }
+                }
+                catch (Exception ex)
+                {
+
+                    return Json(new { Message = "Unable to retrieve resources" }, JsonRequestBehavior.AllowGet);
+                }
+                var item2 = itemValue.OrderByDescending(x => x.cost);
+                return Json(item2, JsonRequestBehavior.AllowGet);
+
+           
+
+        }
+
+
+        [HttpGet]
+        public async Task<JsonResult> GetPromptsSummary()
+        {
+
+            try
+            {
+                var results = await historyToDB.GetAllDataFromCosmosDbAsync();
+                return Json(results, JsonRequestBehavior.AllowGet);
+            }
+            catch (Exception ex)
+            {
+
+            }
+            return Json(new { Message = "Unable to retrieve Prompt Summary" }, JsonRequestBehavior.AllowGet);
+
+        }
+        [HttpGet]
+        public async Task<JsonResult> GetrfpPromptsSummary()
+        {
+
+            try
+            {
+                var results = await historyToDB.GetAllDataFromRFPCosmosDbAsync();
+                return Json(results, JsonRequestBehavior.AllowGet);
+            }
+            catch (Exception ex)
+            {
+
+            }
+            return Json(new { Message = "Unable to retrieve Prompt Summary" }, JsonRequestBehavior.AllowGet);
+
+        }
+        // Get a Scope token
+        public async Task<string> GetToken(string tenantId, string clientId, string clientSecret, string subscriptionId, string resourceGroup)
+        {
+            // If Resource ID is pointed at a specific resource, it should
+            // be in the form of https://SERVICE.azure.com/ (include "/" at end)
+            string resourceId = "https://management.azure.com/";
+
+            string url = "https://login.microsoftonline.com/" + tenantId + "/oauth2/v2.0/token";
+            var client = new HttpClient();
+            var content = new FormUrlEncodedContent(new[]
+            {
+        new KeyValuePair<string, string>("grant_type", "client_credentials"),
+        new KeyValuePair<string, string>("client_id", clientId),
+        new KeyValuePair<string, string>("client_secret", clientSecret),
+        // when using v2.0 to get Azure tokens, scope will be pointed to
+        // a specific Azure resource Id and ALWAYS have to end in "/.default"
+        new KeyValuePair<string, string>("scope", resourceId + ".default")
+            });
+            HttpResponseMessage response = await client.PostAsync(url, content);
+            string retVal = await response.Content.ReadAsStringAsync();
+            dynamic results1 = JsonConvert.DeserializeObject(retVal);
+            string token = results1.access_token; // token will be returned as authorization header
+            return token;
+        }
+
+        public async Task<string> GetClassicToken(string tenantId, string clientId, string clientSecret)
+        {
+            string resourceId = "https://management.core.windows.net";
+
+            string url = "https://login.windows.net/" + tenantId + "/oauth2/token";
+            var client = new HttpClient();
+            var content = new FormUrlEncodedContent(new[]
+            {
+        new KeyValuePair<string, string>("grant_type", "client_credentials"),
+        new KeyValuePair<string, string>("client_id", clientId),
+        new KeyValuePair<string, string>("client_secret", clientSecret),
+        new KeyValuePair<string, string>("resource", resourceId)
+            });
+            HttpResponseMessage response = await client.PostAsync(url, content);
+            string retVal = await response.Content.ReadAsStringAsync();
+            dynamic results1 = JsonConvert.DeserializeObject(retVal);
+            string token = results1.access_token; // token will be returned as authorization header
+            return token;
+        }
+    }
+}
