@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using EnterpriseIQ.Web.Controllers;
 using EnterpriseIQ.Web.Models;
-using EnterpriseIQ.Web.Models.RfpModels;
+using static EnterpriseIQ.Web.Models.RfpModels;
 
 namespace EnterpriseIQ.Web.Repos
 {

@@ -1,6 +1,6 @@
 using Cyvelio.KeyVault;
 using EnterpriseIQ.Web.Models;
-using EnterpriseIQ.Web.Models.RfpModels;
+using static EnterpriseIQ.Web.Models.RfpModels;
 using Microsoft.Azure.Documents;
 using Microsoft.Azure.Documents.Client;
 using System;

@@ -1,7 +1,7 @@
-using Coretek.KeyVault;
+using Cyvelio.KeyVault;
 using EnterpriseIQ.Web.Helper;
 using EnterpriseIQ.Web.Models;
-using EnterpriseIQ.Web.Models.RfpModels;
+using static EnterpriseIQ.Web.Models.RfpModels;
 using Microsoft.Azure.Documents;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
