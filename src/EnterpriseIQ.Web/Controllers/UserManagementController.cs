@@ -9,6 +9,7 @@ using Newtonsoft.Json.Linq;
 using RestSharp;
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Data;
 using System.Linq;
 using System.Threading.Tasks;
@@ -32,6 +33,8 @@ namespace EnterpriseIQ.Web.Controllers
         static string tenantId = kVault.GetSecret("idaTenantId");
         static string clientId = kVault.GetSecret("idaClientId");
         static string clientSecrete = kVault.GetSecret("idaSecret");
+        static string graphUrl = ConfigurationManager.AppSettings["graphUrl"] ?? "https://graph.microsoft.com";
+        static string loginUrl = ConfigurationManager.AppSettings["loginUrl"] ?? "https://login.microsoftonline.com";
 
         public UserManagementController()
         {
@@ -164,7 +167,7 @@ namespace EnterpriseIQ.Web.Controllers
 
         public async Task<EnterpriseAppObjectDto> GetEnterpriseApplicationObject(string token)
         {
-            var options = new RestClientOptions($"https://graph.microsoft.com")
+            var options = new RestClientOptions(graphUrl)
             {
                 MaxTimeout = -1,
             };
@@ -194,7 +197,7 @@ namespace EnterpriseIQ.Web.Controllers
 
                 if (!string.IsNullOrEmpty(token))
                 {
-                    var options = new RestClientOptions($"https://graph.microsoft.com")
+                    var options = new RestClientOptions(graphUrl)
                     {
                         Timeout = TimeSpan.FromSeconds(20),
                     };
@@ -280,7 +283,7 @@ namespace EnterpriseIQ.Web.Controllers
 
         private async Task<UserPrincipalDto> GetUserProfile(UsersAndGroupsDtoValue g, string token)
         {
-            var options = new RestClientOptions($"https://graph.microsoft.com")
+            var options = new RestClientOptions(graphUrl)
             {
                 MaxTimeout = -1,
             };
@@ -299,7 +302,7 @@ namespace EnterpriseIQ.Web.Controllers
 
         private async Task<UsersByGroupDto> GetAllUsersForGroup(UsersAndGroupsDtoValue g, string token)
         {
-            var options = new RestClientOptions($"https://graph.microsoft.com")
+            var options = new RestClientOptions(graphUrl)
             {
                 MaxTimeout = -1,
             };
@@ -329,7 +332,7 @@ namespace EnterpriseIQ.Web.Controllers
 
                 if (!string.IsNullOrEmpty(token))
                 {
-                    var options = new RestClientOptions($"https://graph.microsoft.com")
+                    var options = new RestClientOptions(graphUrl)
                     {
                         Timeout = TimeSpan.FromSeconds(20),
                     };
@@ -381,7 +384,7 @@ namespace EnterpriseIQ.Web.Controllers
         {
             try
             {
-                var options = new RestClientOptions($"https://login.microsoftonline.com")
+                var options = new RestClientOptions(loginUrl)
                 {
                     Timeout = TimeSpan.FromSeconds(20),
                 };

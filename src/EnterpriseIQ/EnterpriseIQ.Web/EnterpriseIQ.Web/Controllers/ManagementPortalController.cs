@@ -7,6 +7,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -26,6 +27,9 @@ namespace EnterpriseIQ.Web.Controllers
         private static readonly string clientSecrete = kVault.GetSecret("idaSecret");
         private static readonly string resourceGroup = kVault.GetSecret("resourceGroup");
         private static readonly string subscriptionId = kVault.GetSecret("subscriptionId");
+        private static readonly string managementUrl = ConfigurationManager.AppSettings["managementUrl"] ?? "https://management.azure.com";
+        private static readonly string loginUrl = (ConfigurationManager.AppSettings["loginUrl"] ?? "https://login.microsoftonline.com").TrimEnd('/') + "/";
+        private static readonly string loginWindowsUrl = (ConfigurationManager.AppSettings["loginWindowsUrl"] ?? "https://login.windows.net").TrimEnd('/') + "/";
         public ManagementPortalController()
         {
             historyToDB = new HistoryToDB();
@@ -41,7 +45,7 @@ namespace EnterpriseIQ.Web.Controllers
             var itemValue = new List<ManagementPortalDtoValue>();
             var token = await GetToken(tenantId, clientId, clientSecrete, subscriptionId, resourceGroup);
             var client = new HttpClient();
-            var request = new HttpRequestMessage(HttpMethod.Get, string.Format("https://management.azure.com/subscriptions/{0}/resourceGroups/{1}/resources?api-version=2021-04-01",subscriptionId, resourceGroup));
+            var request = new HttpRequestMessage(HttpMethod.Get, string.Format(managementUrl + "/subscriptions/{0}/resourceGroups/{1}/resources?api-version=2021-04-01",subscriptionId, resourceGroup));
             request.Headers.Add("Authorization", "Bearer " + token);
             using (HttpResponseMessage response = await client.SendAsync(request))
             {
@@ -53,7 +57,7 @@ namespace EnterpriseIQ.Web.Controllers
                     {
                         var name= retrievedRes["value"][0]["name"].ToString();
                         var client2 = new HttpClient();
-                        var request2 = new HttpRequestMessage(HttpMethod.Get, string.Format("https://management.azure.com/subscriptions/{0}/resourceGroups/{1}/providers/Microsoft.Solutions/applications/{2}?api-version=2021-07-01", subscriptionId, resourceGroup, name));
+                        var request2 = new HttpRequestMessage(HttpMethod.Get, string.Format(managementUrl + "/subscriptions/{0}/resourceGroups/{1}/providers/Microsoft.Solutions/applications/{2}?api-version=2021-07-01", subscriptionId, resourceGroup, name));
                         request2.Headers.Add("Authorization", "Bearer " + token);
                         using (HttpResponseMessage response2 = await client2.SendAsync(request2))
                         {
@@ -72,7 +76,7 @@ namespace EnterpriseIQ.Web.Controllers
                                         //For Classic deployments
                                         var classicToken = await GetClassicToken(tenantId, clientId, clientSecrete);
 
-                                        var request3 = new HttpRequestMessage(HttpMethod.Post, string.Format("https://management.azure.com/subscriptions/{0}/resourceGroups/{1}/providers/Microsoft.CostManagement/query?api-version=2021-10-01", subscriptionId, resourceGroupName));
+                                        var request3 = new HttpRequestMessage(HttpMethod.Post, string.Format(managementUrl + "/subscriptions/{0}/resourceGroups/{1}/providers/Microsoft.CostManagement/query?api-version=2021-10-01", subscriptionId, resourceGroupName));
                                         request3.Headers.Add("Authorization", "Bearer " + token);
                                         var contentTest = @"
         {
@@ -160,7 +164,7 @@ namespace EnterpriseIQ.Web.Controllers
                 {
                     var token = await GetToken(tenantId, clientId, clientSecrete, subscriptionId, resourceGroup);
                     var client = new HttpClient();
-                    var request = new HttpRequestMessage(HttpMethod.Post, string.Format("https://management.azure.com/subscriptions/{0}/resourceGroups/{1}/providers/Microsoft.CostManagement/query?api-version=2021-10-01", subscriptionId, resourceGroup));
+                    var request = new HttpRequestMessage(HttpMethod.Post, string.Format(managementUrl + "/subscriptions/{0}/resourceGroups/{1}/providers/Microsoft.CostManagement/query?api-version=2021-10-01", subscriptionId, resourceGroup));
                     request.Headers.Add("Authorization", "Bearer " + token);
                     var contentTest = @"
         {
@@ -273,7 +277,7 @@ namespace EnterpriseIQ.Web.Controllers
             // be in the form of https://SERVICE.azure.com/ (include "/" at end)
             string resourceId = "https://management.azure.com/";
 
-            string url = "https://login.microsoftonline.com/" + tenantId + "/oauth2/v2.0/token";
+            string url = loginUrl + tenantId + "/oauth2/v2.0/token";
             var client = new HttpClient();
             var content = new FormUrlEncodedContent(new[]
             {
@@ -295,7 +299,7 @@ namespace EnterpriseIQ.Web.Controllers
         {
             string resourceId = "https://management.core.windows.net";
 
-            string url = "https://login.windows.net/" + tenantId + "/oauth2/token";
+            string url = loginWindowsUrl + tenantId + "/oauth2/token";
             var client = new HttpClient();
             var content = new FormUrlEncodedContent(new[]
             {
