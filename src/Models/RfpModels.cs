@@ -44,6 +44,7 @@ namespace EnterpriseIQ.Web.Models
             public string errorMessage { get; set; }
 
             public string prompt { get; set; }
+            public string projectId { get; set; }
         }
 
         public class RfpResponseSummary

@@ -8,6 +8,9 @@ using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
+// the tests share the started site and its stores (logs, counts), so they run one at a time
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace EnterpriseIQ.Web.Tests
 {
     // A browser-like client of the started site (http://127.0.0.1:8080), with its own cookie jar

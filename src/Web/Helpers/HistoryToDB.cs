@@ -78,7 +78,7 @@ namespace EnterpriseIQ.Web.Helper
         }
         public async Task<IEnumerable<IndexDocDtoRoot>> GetDataFromCosmosDbAsync(string upn)
         {
-            string sqlQuery = "SELECT c.id, c.prompt FROM c WHERE c.upn = @upn AND c.eiqtype = 'OpenAIChat' and c.projectId = @projectId ORDER BY c.datetime DESC";
+            string sqlQuery = "SELECT c.id, c.prompt FROM c WHERE c.upn = @upn AND c.eiqtype = 'OpenAIChat' and c.projectId = @projectId ORDER BY c.dateTime DESC";
 
             try
             {
