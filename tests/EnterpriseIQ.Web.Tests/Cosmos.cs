@@ -52,4 +52,21 @@ namespace EnterpriseIQ.Web.Tests
             };
         }
     }
+
+    // In-process tests as a signed-in user of a project of its own
+    public abstract class SignedInTests : IDisposable
+    {
+        protected readonly string project = "proj-" + Guid.NewGuid().ToString("N");
+        protected readonly string upn = Guid.NewGuid().ToString("N") + "@contoso.test";
+
+        protected SignedInTests()
+        {
+            Cosmos.SignedIn(upn, project);
+        }
+
+        public void Dispose()
+        {
+            HttpContext.Current = null;
+        }
+    }
 }

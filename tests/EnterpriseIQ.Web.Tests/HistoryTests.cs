@@ -11,21 +11,8 @@ using static EnterpriseIQ.Web.Models.RfpModels;
 namespace EnterpriseIQ.Web.Tests
 {
     // HistoryToDB as the site uses it, with a signed-in user of a project of its own
-    public class HistoryTests : IDisposable
+    public class HistoryTests : SignedInTests
     {
-        private readonly string project = "proj-" + Guid.NewGuid().ToString("N");
-        private readonly string upn = Guid.NewGuid().ToString("N") + "@contoso.test";
-
-        public HistoryTests()
-        {
-            Cosmos.SignedIn(upn, project);
-        }
-
-        public void Dispose()
-        {
-            System.Web.HttpContext.Current = null;
-        }
-
         private IndexDocDtoRoot Chat(string projectId, string user, int daysAgo)
         {
             return new IndexDocDtoRoot

@@ -12,21 +12,8 @@ using static EnterpriseIQ.Web.Models.RfpModels;
 namespace EnterpriseIQ.Web.Tests
 {
     // The repos as the site uses them, against the Cosmos DB stand-in, each test in a project of its own
-    public class StoreTests : IDisposable
+    public class StoreTests : SignedInTests
     {
-        private readonly string project = "proj-" + Guid.NewGuid().ToString("N");
-        private readonly string upn = Guid.NewGuid().ToString("N") + "@contoso.test";
-
-        public StoreTests()
-        {
-            Cosmos.SignedIn(upn, project);
-        }
-
-        public void Dispose()
-        {
-            System.Web.HttpContext.Current = null;
-        }
-
         [Fact]
         public async Task ProjectsAreAddedEditedReadAndDeleted()
         {

@@ -22,10 +22,8 @@ namespace EnterpriseIQ.Web.Models
         public string userPrincipalName { get; set; }
     }
 
-    public class UserPrincipalDto
+    // A Graph user, as GET users/{id} answers it
+    public class UserPrincipalDto : UsersByGroupDtoValue
     {
-        public string id { get; set; }
-        public string displayName { get; set; }
-        public string userPrincipalName { get; set; }
     }
 }
