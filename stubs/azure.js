@@ -106,11 +106,10 @@ function graph(res, path, q) {
 function timeframe(name) {
   const now = new Date();
   const day = (y, mo, d) => new Date(Date.UTC(y, mo, d));
-  const today = day(now.getUTCFullYear(), now.getUTCMonth(), now.getUTCDate());
   const tomorrow = day(now.getUTCFullYear(), now.getUTCMonth(), now.getUTCDate() + 1);
   if (name === "MonthToDate") return [day(now.getUTCFullYear(), now.getUTCMonth(), 1), tomorrow];
   if (name === "TheLastMonth") return [day(now.getUTCFullYear(), now.getUTCMonth() - 1, 1), day(now.getUTCFullYear(), now.getUTCMonth(), 1)];
-  if (name === "WeekToDate") return [day(now.getUTCFullYear(), now.getUTCMonth(), now.getUTCDate() - today.getUTCDay()), tomorrow];
+  if (name === "WeekToDate") return [day(now.getUTCFullYear(), now.getUTCMonth(), now.getUTCDate() - now.getUTCDay()), tomorrow];
   return null;
 }
 
