@@ -66,8 +66,7 @@ namespace EnterpriseIQ.Web.Tests
             Assert.False(await history.UpdateThumbsStatusInCosmosDbEIQAsync("no-such-child", "up", chat.id));
 
             var rfp = new RfpResponse { upn = upn, projectId = project, name = "Tender", created = DateTimeOffset.UtcNow };
-            new RfpConversationRepo().Add(rfp);
-            Cosmos.Eventually(docs => docs.Count == 1, "RfpConversations", "SELECT * FROM c WHERE c.upn = @p0", upn);
+            await new RfpConversationRepo().Add(rfp);
             Assert.True(await history.UpdateThumbsStatusInCosmosDbRFPAsync(rfp.id, "down", "rfp"));
             Assert.Equal("down", (await history.GetAllDataFromRFPCosmosDbAsync()).Single().thumbsStatus);
             Assert.True(await history.UpdateThumbsStatusInCosmosDbRFPAsync(rfp.id, "down", "rfp"));

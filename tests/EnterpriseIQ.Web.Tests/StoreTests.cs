@@ -66,8 +66,7 @@ namespace EnterpriseIQ.Web.Tests
         {
             var repo = new RfpConversationRepo();
             var rfp = new RfpResponse { upn = upn, name = "Tender 1", created = DateTimeOffset.UtcNow };
-            repo.Add(rfp);
-            Cosmos.Eventually(docs => docs.Count == 1, "RfpConversations", "SELECT * FROM c WHERE c.upn = @p0", upn);
+            await repo.Add(rfp);
             Assert.Equal("Tender 1", (await repo.GetById(rfp.id)).name);
             var summaries = await repo.GetAllForUser(upn);
             Assert.Equal(rfp.id, summaries.Single().id);

@@ -67,9 +67,8 @@ namespace EnterpriseIQ.Web.Tests
             var rfps = new RfpConversationRepo();
             var older = new RfpResponse { upn = upn, projectId = "proj-alpha", name = "Older " + upn, created = DateTimeOffset.UtcNow.AddDays(-2) };
             var newer = new RfpResponse { upn = upn, projectId = "proj-alpha", name = "Newer " + upn, created = DateTimeOffset.UtcNow };
-            rfps.Add(older);
-            rfps.Add(newer);
-            Cosmos.Eventually(docs => docs.Count == 2, "RfpConversations", "SELECT * FROM c WHERE c.upn = @p0", upn);
+            await rfps.Add(older);
+            await rfps.Add(newer);
             System.Web.HttpContext.Current = null;
 
             using (var site = new Site())

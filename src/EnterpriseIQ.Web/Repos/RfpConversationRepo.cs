@@ -17,7 +17,7 @@ namespace EnterpriseIQ.Web.Repos
             _db = CosmosDBService.Instance; // Singleton instance
           
         }
-        public async void Add(RfpResponse rfp)
+        public async Task Add(RfpResponse rfp)
         {
             await Initialize();
             if (rfp.id == null)
