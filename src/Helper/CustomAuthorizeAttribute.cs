@@ -38,7 +38,7 @@ namespace EnterpriseIQ.Web.Helper
             // If we get here the user has already logged in. Check their role to see if
             // they have permission to access this resource. If not we wil redirect them to
             // Access Denied.
-            if (!Roles.Split(',').Any(httpContext.User.IsInRole))
+            if (!string.IsNullOrEmpty(Roles) && !Roles.Split(',').Any(httpContext.User.IsInRole))
             {
                 httpContext.Items["RedirectToAccessDenied"] = true;
                 return false;

@@ -2,6 +2,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
+using System.Web;
 using Xunit;
 
 namespace EnterpriseIQ.Web.Tests
@@ -77,6 +78,19 @@ namespace EnterpriseIQ.Web.Tests
                 Assert.True((bool)json["redirectToAccessDenied"]);
                 Assert.False((bool)json["redirectToSignIn"]);
             }
+        }
+
+        private class AuthorizeProbe : Helper.CustomAuthorizeAttribute
+        {
+            public bool Allows(HttpContextBase context) => AuthorizeCore(context);
+        }
+
+        [Fact]
+        public void WithNoRolesNamedAnySignedInUserIsLetIn()
+        {
+            Cosmos.SignedIn("grace.group@contoso.test", "proj-beta");
+            Assert.True(new AuthorizeProbe().Allows(new HttpContextWrapper(HttpContext.Current)));
+            HttpContext.Current = null;
         }
 
         [Fact]
