@@ -23,7 +23,8 @@ namespace EnterpriseIQ.Web.Tests
                 var user = new { id = Guid.NewGuid().ToString(), upn, Role = "Root.PowerUser", displayName = "Rita" };
                 Assert.True((bool)(await site.PostJson("/UserManagement/AssignRole", user))["success"]);
                 Assert.False((bool)(await site.PostJson("/UserManagement/AssignRole", user))["success"]);
-                await site.PostJson("/UserManagement/UpdateRole", new { user.id, upn, Role = "Root.Admin", user.displayName });
+                var update = new { user.id, upn, Role = "Root.Admin", user.displayName };
+                Assert.True((bool)(await site.PostJson("/UserManagement/UpdateRole", update))["success"]);
                 var listed = (await site.GetJson("/UserManagement/Users"))["data"].Single(u => (string)u["upn"] == upn);
                 Assert.Equal("Root.Admin", (string)listed["role"]);
 
@@ -31,6 +32,7 @@ namespace EnterpriseIQ.Web.Tests
                 var again = await site.PostJson("/UserManagement/DeleteUser", new { user.id, upn });
                 Assert.False((bool)again["success"]);
                 Assert.StartsWith("Error deleting user: ", (string)again["message"]);
+                Assert.False((bool)(await site.PostJson("/UserManagement/UpdateRole", update))["success"]);
                 Assert.DoesNotContain((await site.GetJson("/UserManagement/Users"))["data"], u => (string)u["upn"] == upn);
             }
         }

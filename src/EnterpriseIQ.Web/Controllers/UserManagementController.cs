@@ -90,8 +90,9 @@ namespace EnterpriseIQ.Web.Controllers
 
                 await client.ReplaceDocumentAsync(documentUri, request);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                return Json(new { success = false, message = "Error updating user role: " + ex.Message });
             }
             return Json(new { success = true, message = "User role updated successfully" });
         }
