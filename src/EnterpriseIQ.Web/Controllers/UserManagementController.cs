@@ -241,7 +241,7 @@ namespace EnterpriseIQ.Web.Controllers
                 historyToDB.SaveLogs(base.User.Identity.Name, logs, "RefreshIndexing");
             }
 
-            if (usersAndGroups != null && usersAndGroups.value.Count > 0)
+            if (usersAndGroups != null && usersAndGroups.value?.Count > 0)
             {
                 // Create lookup dictionary: role.id -> role.value
                 var roleLookup = entAppObject.value[0].appRoles.ToDictionary(x => x.id, x => x.value);
@@ -261,7 +261,7 @@ namespace EnterpriseIQ.Web.Controllers
                     if (g.principalType == "Group")
                     {
                         var groupResults = await GetAllUsersForGroup(g, token);
-                        if (groupResults != null && groupResults.value.Count > 0)
+                        if (groupResults != null && groupResults.value?.Count > 0)
                         {
                             g.groupUsersList = groupResults.value;
                         }
