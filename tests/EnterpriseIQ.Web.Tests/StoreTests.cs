@@ -40,6 +40,8 @@ namespace EnterpriseIQ.Web.Tests
             }
             var site = new Site();
             await site.SignIn("ada.admin@contoso.test");
+            // the user's role document sits under the same upn as its assignment
+            await site.PostJson("/UserManagement/AssignRole", new { id = Guid.NewGuid().ToString(), upn, Role = "Root.PowerUser" });
             await site.PostJson("/UserManagement/ProjectAssignments", new { principalId = Guid.NewGuid().ToString(), principalType = "User", upn, assignedProjectIds = new[] { mine } });
             await site.PostJson("/UserManagement/ProjectAssignments", new
             {

@@ -119,7 +119,7 @@ namespace EnterpriseIQ.Web.Repos
                 // Execute the query using the CosmosDBService
                 allProjects = await _db.ExecuteQueryAsync<ProjectDto>(_containerId, query, parameters);
 
-                var fullQuery = "SELECT * FROM c WHERE c.upn = @upn";
+                var fullQuery = "SELECT * FROM c WHERE c.upn = @upn AND IS_DEFINED(c.assignedProjectIds)";
                 var parameterModel = new Dictionary<string, object> { { "upn", upn } };
 
                 var results = await _db.ExecuteQueryAsync<dynamic>(CollectionId, fullQuery, parameterModel);
@@ -137,7 +137,7 @@ namespace EnterpriseIQ.Web.Repos
             }
             catch (System.Exception ex)
             {
-
+                throw;
             }
 
             return allProjects;
