@@ -37,10 +37,12 @@ namespace EnterpriseIQ.Web.Helper
             }
             catch (DocumentClientException dce)
             {
+                throw;
             }
             catch (Exception ex)
             {
                 Console.WriteLine($"Error: {ex.Message}");
+                throw;
             }
         }
 
