@@ -24,7 +24,7 @@ namespace EnterpriseIQ.Web.Controllers
         private static readonly KeyVaultService kVault = new KeyVaultService();
         private static readonly string clientId = kVault.GetSecret("idaClientId");
         private static readonly string tenantId = kVault.GetSecret("idaTenantId");
-        private static readonly string clientSecrete = kVault.GetSecret("idaSecret");
+        private static readonly string clientSecret = kVault.GetSecret("idaSecret");
         private static readonly string resourceGroup = kVault.GetSecret("resourceGroup");
         private static readonly string subscriptionId = kVault.GetSecret("subscriptionId");
         private static readonly string managementUrl = ConfigurationManager.AppSettings["managementUrl"] ?? "https://management.azure.com";
@@ -43,7 +43,7 @@ namespace EnterpriseIQ.Web.Controllers
         public async Task<JsonResult> GetResourcesList(string timeframe)
         {
             var itemValue = new List<ManagementPortalDtoValue>();
-            var token = await GetToken(tenantId, clientId, clientSecrete, subscriptionId, resourceGroup);
+            var token = await GetToken(tenantId, clientId, clientSecret, subscriptionId, resourceGroup);
             var client = new HttpClient();
             var request = new HttpRequestMessage(HttpMethod.Get, string.Format(managementUrl + "/subscriptions/{0}/resourceGroups/{1}/resources?api-version=2021-04-01",subscriptionId, resourceGroup));
             request.Headers.Add("Authorization", "Bearer " + token);
@@ -74,11 +74,11 @@ namespace EnterpriseIQ.Web.Controllers
                                     try
                                     {
                                         //For Classic deployments
-                                        var classicToken = await GetClassicToken(tenantId, clientId, clientSecrete);
+                                        var classicToken = await GetClassicToken(tenantId, clientId, clientSecret);
 
                                         var request3 = new HttpRequestMessage(HttpMethod.Post, string.Format(managementUrl + "/subscriptions/{0}/resourceGroups/{1}/providers/Microsoft.CostManagement/query?api-version=2021-10-01", subscriptionId, resourceGroupName));
                                         request3.Headers.Add("Authorization", "Bearer " + token);
-                                        var contentTest = @"
+                                        var costQuery = @"
         {
             ""type"": ""Usage"",
             ""timeframe"": """ + timeframe + @""",
@@ -108,7 +108,7 @@ namespace EnterpriseIQ.Web.Controllers
         }";
 
 
-                                        var content = new StringContent(contentTest, Encoding.UTF8, "application/json");
+                                        var content = new StringContent(costQuery, Encoding.UTF8, "application/json");
                                         request3.Content = content;
                                         using (HttpResponseMessage response3 = await client.SendAsync(request3))
                                         {
@@ -139,16 +139,14 @@ namespace EnterpriseIQ.Web.Controllers
                                     }
                                     catch { }
 
-                                    var item2 = itemValue.OrderByDescending(x => x.cost);
-                                    return Json(item2, JsonRequestBehavior.AllowGet);
+                                    return Json(itemValue.OrderByDescending(x => x.cost), JsonRequestBehavior.AllowGet);
                                 }
 
                             }
                             else if (response2.StatusCode == System.Net.HttpStatusCode.NotFound)
                             {
                                 //For Multitenant Deployment
-                                var resultsAlternate = await GetResourcesListAlternate(timeframe);
-                                return resultsAlternate;
+                                return await GetResourcesListAlternate(timeframe);
                             }
 
                         }
@@ -162,11 +160,11 @@ namespace EnterpriseIQ.Web.Controllers
           var itemValue = new List<ManagementPortalDtoValue>();
                 try
                 {
-                    var token = await GetToken(tenantId, clientId, clientSecrete, subscriptionId, resourceGroup);
+                    var token = await GetToken(tenantId, clientId, clientSecret, subscriptionId, resourceGroup);
                     var client = new HttpClient();
                     var request = new HttpRequestMessage(HttpMethod.Post, string.Format(managementUrl + "/subscriptions/{0}/resourceGroups/{1}/providers/Microsoft.CostManagement/query?api-version=2021-10-01", subscriptionId, resourceGroup));
                     request.Headers.Add("Authorization", "Bearer " + token);
-                    var contentTest = @"
+                    var costQuery = @"
         {
             ""type"": ""Usage"",
             ""timeframe"": """ + timeframe + @""",
@@ -196,7 +194,7 @@ namespace EnterpriseIQ.Web.Controllers
         }";
 
 
-                    var content = new StringContent(contentTest, Encoding.UTF8, "application/json");
+                    var content = new StringContent(costQuery, Encoding.UTF8, "application/json");
                     request.Content = content;
                     using (HttpResponseMessage response = await client.SendAsync(request))
                     {
@@ -230,8 +228,7 @@ namespace EnterpriseIQ.Web.Controllers
 
                     return Json(new { Message = "Unable to retrieve resources" }, JsonRequestBehavior.AllowGet);
                 }
-                var item2 = itemValue.OrderByDescending(x => x.cost);
-                return Json(item2, JsonRequestBehavior.AllowGet);
+                return Json(itemValue.OrderByDescending(x => x.cost), JsonRequestBehavior.AllowGet);
 
            
 
@@ -290,8 +287,8 @@ namespace EnterpriseIQ.Web.Controllers
             });
             HttpResponseMessage response = await client.PostAsync(url, content);
             string retVal = await response.Content.ReadAsStringAsync();
-            dynamic results1 = JsonConvert.DeserializeObject(retVal);
-            string token = results1.access_token; // token will be returned as authorization header
+            dynamic results = JsonConvert.DeserializeObject(retVal);
+            string token = results.access_token; // token will be returned as authorization header
             return token;
         }
 
@@ -310,8 +307,8 @@ namespace EnterpriseIQ.Web.Controllers
             });
             HttpResponseMessage response = await client.PostAsync(url, content);
             string retVal = await response.Content.ReadAsStringAsync();
-            dynamic results1 = JsonConvert.DeserializeObject(retVal);
-            string token = results1.access_token; // token will be returned as authorization header
+            dynamic results = JsonConvert.DeserializeObject(retVal);
+            string token = results.access_token; // token will be returned as authorization header
             return token;
         }
     }

@@ -32,7 +32,7 @@ namespace EnterpriseIQ.Web.Controllers
 
         static string tenantId = kVault.GetSecret("idaTenantId");
         static string clientId = kVault.GetSecret("idaClientId");
-        static string clientSecrete = kVault.GetSecret("idaSecret");
+        static string clientSecret = kVault.GetSecret("idaSecret");
         static string graphUrl = ConfigurationManager.AppSettings["graphUrl"] ?? "https://graph.microsoft.com";
         static string loginUrl = ConfigurationManager.AppSettings["loginUrl"] ?? "https://login.microsoftonline.com";
 
@@ -73,8 +73,8 @@ namespace EnterpriseIQ.Web.Controllers
         [HttpPost]
         public async Task<JsonResult> AssignRole([Microsoft.AspNetCore.Mvc.FromBody] UserDto request)
         {
-            var assignedUesr = await AssignUserRole(request);
-            return Json(new { success = assignedUesr });
+            var assignedUser = await AssignUserRole(request);
+            return Json(new { success = assignedUser });
         }
 
         [HttpPost]
@@ -396,7 +396,7 @@ namespace EnterpriseIQ.Web.Controllers
 
                 request.AddParameter("grant_type", "client_credentials");
                 request.AddParameter("client_id", clientId);
-                request.AddParameter("client_secret", clientSecrete);
+                request.AddParameter("client_secret", clientSecret);
                 request.AddParameter("Resource", "https://graph.microsoft.com/");
 
                 var data = await client.ExecuteAsync(request);
