@@ -352,29 +352,29 @@ namespace EnterpriseIQ.Web.Helper
                     new SqlParameter("@masterId", masterId)
                 });
 
-                var whoDoc = client.CreateDocumentQuery<IndexDocDtoRoot>(
+                var masterDoc = client.CreateDocumentQuery<IndexDocDtoRoot>(
                     UriFactory.CreateDocumentCollectionUri(DatabaseId, CollectionId),
                     querySpec,
                     queryOptions
                 ).AsEnumerable().FirstOrDefault();
 
-                if (whoDoc != null)
+                if (masterDoc != null)
                 {
-                    var documentchildId = whoDoc.indexdocdto.FirstOrDefault(x => x.id == childId);
-                    if (documentchildId != null)
+                    var childDoc = masterDoc.indexdocdto.FirstOrDefault(x => x.id == childId);
+                    if (childDoc != null)
                     {
-                        if (documentchildId.thumbsStatus == thumbsStatus)
+                        if (childDoc.thumbsStatus == thumbsStatus)
                         {
-                            documentchildId.thumbsStatus = null;
+                            childDoc.thumbsStatus = null;
                         }
                         else
                         {
-                            documentchildId.thumbsStatus = thumbsStatus;
+                            childDoc.thumbsStatus = thumbsStatus;
                         }
 
                         // Update the document in Cosmos DB
                         var documentUri = UriFactory.CreateDocumentUri(DatabaseId, CollectionId, masterId);
-                        await client.ReplaceDocumentAsync(documentUri, whoDoc);
+                        await client.ReplaceDocumentAsync(documentUri, masterDoc);
                         return true;
                     }
                     else
@@ -444,11 +444,11 @@ namespace EnterpriseIQ.Web.Helper
 
         }
 
-        public void SaveLogs(string user, List<string> consoleLinesUpload, string v)
+        public void SaveLogs(string user, List<string> consoleLinesUpload, string eiqtype)
         {
             EIQAdminHistoryDto dto = new EIQAdminHistoryDto();
             dto.id = Guid.NewGuid().ToString();
-            dto.eiqtype = v;
+            dto.eiqtype = eiqtype;
             dto.upn = user;
             dto.dateTime = DateTime.Now;
             dto.consoleHistory = consoleLinesUpload;
