@@ -64,10 +64,10 @@ namespace EnterpriseIQ.Web.Repos
                 return results; // Return all results for admins
             }
 
-            string query2 = "SELECT * FROM c";
-            var results2 = await _db.ExecuteQueryAsync<SaveAssignmentRequest>("UserRoles", query2, new Dictionary<string, object>());
+            string assignmentsQuery = "SELECT * FROM c";
+            var assignments = await _db.ExecuteQueryAsync<SaveAssignmentRequest>(CollectionId, assignmentsQuery, new Dictionary<string, object>());
 
-            var list = results2
+            var userAssignments = assignments
                 .Where(doc =>
                     string.Equals(doc.upn, upn, System.StringComparison.OrdinalIgnoreCase) ||
                     (doc.groupUsersList != null &&
@@ -77,7 +77,7 @@ namespace EnterpriseIQ.Web.Repos
                 .ToList();
 
             // Step 2: gather assignedProjectIds from this user's assignments
-            var assignedProjectIds = list
+            var assignedProjectIds = userAssignments
                 .Where(d => d.assignedProjectIds != null)
                 .SelectMany(d => d.assignedProjectIds)
                 .Distinct()

@@ -43,8 +43,8 @@ namespace EnterpriseIQ.Web.Repos
             await Initialize();
             // Update this query if your Cosmos DB has many documents per user (consider pagination)
             var query = "SELECT c.id, c.name FROM c WHERE c.upn = @upn";
-            var paramaters = new Dictionary<string, object> { { "upn", upn } };
-            var results = await _db.ExecuteQueryAsync<RfpResponseSummary>(_containerId, query, paramaters);
+            var parameters = new Dictionary<string, object> { { "upn", upn } };
+            var results = await _db.ExecuteQueryAsync<RfpResponseSummary>(_containerId, query, parameters);
             return results;
         }
         private async Task Initialize()

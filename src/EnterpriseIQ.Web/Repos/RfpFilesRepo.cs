@@ -52,12 +52,12 @@ namespace EnterpriseIQ.Web.Repos
             await Initialize();
             // Update this query if your Cosmos DB has many documents per user (consider pagination)
             var query = "SELECT * FROM c where c.docType = @docType and c.projectId = @projectId";
-            var paramaters = new Dictionary<string, object>
+            var parameters = new Dictionary<string, object>
             {
                 { "docType", docType ?? string.Empty },
                 { "projectId", project.projectid ?? string.Empty }
             };
-            var results = await _db.ExecuteQueryAsync<RfpGroundingFile>(_containerId, query, paramaters);
+            var results = await _db.ExecuteQueryAsync<RfpGroundingFile>(_containerId, query, parameters);
             return results;
         }
         public async Task<List<RfpGroundingFile>> GetAllTemplates()
@@ -65,8 +65,8 @@ namespace EnterpriseIQ.Web.Repos
             await Initialize();
             // Update this query if your Cosmos DB has many documents per user (consider pagination)
             var query = "SELECT * FROM c where c.docType = 'Template' and c.projectId = @projectId";
-            var paramaters = new Dictionary<string, object> { { "projectId", project.projectid ?? string.Empty } };
-            var results = await _db.ExecuteQueryAsync<RfpGroundingFile>(_containerId, query, paramaters);
+            var parameters = new Dictionary<string, object> { { "projectId", project.projectid ?? string.Empty } };
+            var results = await _db.ExecuteQueryAsync<RfpGroundingFile>(_containerId, query, parameters);
             return results;
         }
         private async Task Initialize()
