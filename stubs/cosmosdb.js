@@ -9,14 +9,14 @@ const port = Number(process.env.COSMOS_PORT || 8081);
 const databaseId = process.env.COSMOS_DATABASE || "EnterpriseIQ";
 const historyCollection = process.env.COSMOS_HISTORY_COLLECTION || "History";
 
-// (a) the account document names https endpoints; this server speaks http
+// the account document names https endpoints; this server speaks http
 const read = Account.prototype.read;
 Account.prototype.read = function () {
   const data = read.call(this);
   return JSON.parse(JSON.stringify(data).replace(/https:/g, "http:"));
 };
 
-// (c) date functions that the queries use, on ISO 8601 strings
+// date functions that the queries use, on ISO 8601 strings
 const parts = { year: "FullYear", yyyy: "FullYear", month: "Month", mm: "Month", day: "Date", dd: "Date", d: "Date",
   hour: "Hours", hh: "Hours", minute: "Minutes", mi: "Minutes", n: "Minutes", second: "Seconds", ss: "Seconds", s: "Seconds",
   millisecond: "Milliseconds", ms: "Milliseconds" };
@@ -33,7 +33,7 @@ const cosmos = createHttpServer();
 const handler = cosmos.listeners("request")[0];
 cosmos.removeAllListeners("request");
 cosmos.on("request", (req, res) => {
-  // (b) the SDK asks for a query plan first: one range, no order-by, no aggregates; the server then runs the whole query
+  // the SDK asks for a query plan first: one range, no order-by, no aggregates; the server then runs the whole query
   if (String(req.headers["x-ms-cosmos-is-query-plan-request"]).toLowerCase() === "true") {
     req.resume();
     res.setHeader("content-type", "application/json");
