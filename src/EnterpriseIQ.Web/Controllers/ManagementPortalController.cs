@@ -51,33 +51,33 @@ namespace EnterpriseIQ.Web.Controllers
             {
                 if (response.StatusCode == System.Net.HttpStatusCode.OK)
                 {
-                    string res = await response.Content.ReadAsStringAsync();
-                    JObject retrievedRes = JObject.Parse(res);
-                    if(retrievedRes["value"]!=null && retrievedRes["value"].HasValues)
+                    string resourcesJson = await response.Content.ReadAsStringAsync();
+                    JObject resources = JObject.Parse(resourcesJson);
+                    if(resources["value"]!=null && resources["value"].HasValues)
                     {
-                        var name= retrievedRes["value"][0]["name"].ToString();
-                        var client2 = new HttpClient();
-                        var request2 = new HttpRequestMessage(HttpMethod.Get, string.Format(managementUrl + "/subscriptions/{0}/resourceGroups/{1}/providers/Microsoft.Solutions/applications/{2}?api-version=2021-07-01", subscriptionId, resourceGroup, name));
-                        request2.Headers.Add("Authorization", "Bearer " + token);
-                        using (HttpResponseMessage response2 = await client2.SendAsync(request2))
+                        var name= resources["value"][0]["name"].ToString();
+                        var applicationClient = new HttpClient();
+                        var applicationRequest = new HttpRequestMessage(HttpMethod.Get, string.Format(managementUrl + "/subscriptions/{0}/resourceGroups/{1}/providers/Microsoft.Solutions/applications/{2}?api-version=2021-07-01", subscriptionId, resourceGroup, name));
+                        applicationRequest.Headers.Add("Authorization", "Bearer " + token);
+                        using (HttpResponseMessage applicationResponse = await applicationClient.SendAsync(applicationRequest))
                         {
-                            if (response2.StatusCode == System.Net.HttpStatusCode.OK)
+                            if (applicationResponse.StatusCode == System.Net.HttpStatusCode.OK)
                             {
-                                string res2 = await response2.Content.ReadAsStringAsync();
-                                JObject retrievedRes2 = JObject.Parse(res2);
-                                if (retrievedRes2["properties"] != null && retrievedRes2["properties"].HasValues)
+                                string applicationJson = await applicationResponse.Content.ReadAsStringAsync();
+                                JObject application = JObject.Parse(applicationJson);
+                                if (application["properties"] != null && application["properties"].HasValues)
                                 {
-                                    var managedResourceGroupId = retrievedRes2["properties"]["managedResourceGroupId"].ToString();
-                                    var arr = managedResourceGroupId.Split('/');
-                                    var resourceGroupName = arr[arr.Length - 1];
+                                    var managedResourceGroupId = application["properties"]["managedResourceGroupId"].ToString();
+                                    var managedResourceGroupIdParts = managedResourceGroupId.Split('/');
+                                    var resourceGroupName = managedResourceGroupIdParts[managedResourceGroupIdParts.Length - 1];
 
                                     try
                                     {
                                         //For Classic deployments
                                         var classicToken = await GetClassicToken(tenantId, clientId, clientSecret);
 
-                                        var request3 = new HttpRequestMessage(HttpMethod.Post, string.Format(managementUrl + "/subscriptions/{0}/resourceGroups/{1}/providers/Microsoft.CostManagement/query?api-version=2021-10-01", subscriptionId, resourceGroupName));
-                                        request3.Headers.Add("Authorization", "Bearer " + token);
+                                        var costRequest = new HttpRequestMessage(HttpMethod.Post, string.Format(managementUrl + "/subscriptions/{0}/resourceGroups/{1}/providers/Microsoft.CostManagement/query?api-version=2021-10-01", subscriptionId, resourceGroupName));
+                                        costRequest.Headers.Add("Authorization", "Bearer " + token);
                                         var costQuery = @"
         {
             ""type"": ""Usage"",
@@ -109,24 +109,24 @@ namespace EnterpriseIQ.Web.Controllers
 
 
                                         var content = new StringContent(costQuery, Encoding.UTF8, "application/json");
-                                        request3.Content = content;
-                                        using (HttpResponseMessage response3 = await client.SendAsync(request3))
+                                        costRequest.Content = content;
+                                        using (HttpResponseMessage costResponse = await client.SendAsync(costRequest))
                                         {
-                                            if (response3.StatusCode == System.Net.HttpStatusCode.OK)
+                                            if (costResponse.StatusCode == System.Net.HttpStatusCode.OK)
                                             {
-                                                string res3 = await response3.Content.ReadAsStringAsync();
-                                                CostManagement retrievedRes3 = JsonConvert.DeserializeObject<CostManagement>(res3);
-                                                if (retrievedRes3 != null && retrievedRes3.properties != null && retrievedRes3.properties.rows != null && retrievedRes3.properties.rows.Count() > 0)
+                                                string costJson = await costResponse.Content.ReadAsStringAsync();
+                                                CostManagement costResult = JsonConvert.DeserializeObject<CostManagement>(costJson);
+                                                if (costResult != null && costResult.properties != null && costResult.properties.rows != null && costResult.properties.rows.Count() > 0)
                                                 {
-                                                    foreach (var item in retrievedRes3.properties.rows)
+                                                    foreach (var item in costResult.properties.rows)
                                                     {
                                                         var costValue= new ManagementPortalDtoValue();
                                                         var cost = Convert.ToDouble(item[0]);
                                                         var resourceType = item[1].ToString();
                                                         var resourceId = item[2].ToString();
                                                         var location = item[3].ToString();
-                                                        var arr2 = resourceId.Split('/');
-                                                        var resourceName = arr2[arr2.Length - 1];
+                                                        var resourceIdParts = resourceId.Split('/');
+                                                        var resourceName = resourceIdParts[resourceIdParts.Length - 1];
                                                         costValue.name = resourceName;
                                                         costValue.resourceType = resourceType;
                                                         costValue.location = location;
@@ -143,7 +143,7 @@ namespace EnterpriseIQ.Web.Controllers
                                 }
 
                             }
-                            else if (response2.StatusCode == System.Net.HttpStatusCode.NotFound)
+                            else if (applicationResponse.StatusCode == System.Net.HttpStatusCode.NotFound)
                             {
                                 //For Multitenant Deployment
                                 return await GetResourcesListAlternate(timeframe);
@@ -200,19 +200,19 @@ namespace EnterpriseIQ.Web.Controllers
                     {
                         if (response.StatusCode == System.Net.HttpStatusCode.OK)
                         {
-                            string res = await response.Content.ReadAsStringAsync();
-                            CostManagement retrievedRes = JsonConvert.DeserializeObject<CostManagement>(res);
-                            if (retrievedRes != null && retrievedRes.properties != null && retrievedRes.properties.rows != null && retrievedRes.properties.rows.Count() > 0)
+                            string costJson = await response.Content.ReadAsStringAsync();
+                            CostManagement costResult = JsonConvert.DeserializeObject<CostManagement>(costJson);
+                            if (costResult != null && costResult.properties != null && costResult.properties.rows != null && costResult.properties.rows.Count() > 0)
                             {
-                                foreach (var item in retrievedRes.properties.rows)
+                                foreach (var item in costResult.properties.rows)
                                 {
                                     var costValue = new ManagementPortalDtoValue();
                                     var cost = Convert.ToDouble(item[0]);
                                     var resourceType = item[1].ToString();
                                     var resourceId = item[2].ToString();
                                     var location = item[3].ToString();
-                                    var arr2 = resourceId.Split('/');
-                                    var resourceName = arr2[arr2.Length - 1];
+                                    var resourceIdParts = resourceId.Split('/');
+                                    var resourceName = resourceIdParts[resourceIdParts.Length - 1];
                                     costValue.name = resourceName;
                                     costValue.resourceType = resourceType;
                                     costValue.location = location;
