@@ -327,13 +327,13 @@ namespace EnterpriseIQ.Web.Helper
                     new SqlParameter("@projectId", project.projectid)
                 });
 
-                var documents = client.CreateDocumentQuery<IndexDocDtoRoot>(
+                var document = client.CreateDocumentQuery<IndexDocDtoRoot>(
                     UriFactory.CreateDocumentCollectionUri(DatabaseId, CollectionId),
                     querySpec,
                     queryOptions
                 ).AsEnumerable().FirstOrDefault();
 
-                return documents;
+                return document;
             }
             catch (Exception ex)
             {
@@ -468,15 +468,15 @@ namespace EnterpriseIQ.Web.Helper
                     new SqlParameter("@upn", user)
                 });
 
-                var document = client.CreateDocumentQuery<ThemeDto>(
+                var documents = client.CreateDocumentQuery<ThemeDto>(
                     UriFactory.CreateDocumentCollectionUri(DatabaseId, "AppTheme"),
                     querySpec,
                     queryOptions
                 ).ToList();
 
-                if (document.Count > 0)
+                if (documents.Count > 0)
                 {
-                    var existingDocument = document.AsEnumerable().FirstOrDefault();
+                    var existingDocument = documents.FirstOrDefault();
                     dto.id = existingDocument.id;
                 }
                 else
