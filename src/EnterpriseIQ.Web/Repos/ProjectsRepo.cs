@@ -76,7 +76,7 @@ namespace EnterpriseIQ.Web.Repos
                 )
                 .ToList();
 
-            // Step 2: gather assignedProjectIds from this user's assignments
+            // Gather assignedProjectIds from this user's assignments
             var assignedProjectIds = userAssignments
                 .Where(d => d.assignedProjectIds != null)
                 .SelectMany(d => d.assignedProjectIds)
